@@ -12,6 +12,8 @@ using Il2CppSLZ.Marrow.Pool;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(NPCReviver.Core), "Outdated NPC Fixer", "1.0.0", "NPCReviver")]
+
 namespace NPCReviver;
 
 public class Core : MelonMod
