@@ -155,8 +155,9 @@ namespace MelonLoader
         public static readonly List<MelonMod> Mods = new();
 
         /// <summary>
-        /// A fresh start of the game with the mods of an assembly: each MelonInfo's type is created,
-        /// given a logger named after the mod and initialized.
+        /// A fresh start of the game with the mods of an assembly: the preferences in memory and the
+        /// menu start empty, then each MelonInfo's type is created, given a logger named after the mod
+        /// and initialized.
         /// </summary>
         public static List<MelonMod> Start(Assembly assembly)
         {

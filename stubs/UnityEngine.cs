@@ -268,7 +268,6 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -448,7 +447,7 @@ namespace UnityEngine
     // ---------------------------------------------------------------- physics
     public enum RigidbodyInterpolation { None, Interpolate }
     public enum RotationDriveMode { XYAndZ, Slerp }
-    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum ConfigurableJointMotion { Locked }
     public enum JointProjectionMode { None }
     public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
@@ -508,11 +507,11 @@ namespace UnityEngine
     }
 
     public struct SoftJointLimit { public float limit; }
-    public struct SoftJointLimitSpring { public float spring, damper; }
+    public struct SoftJointLimitSpring { }
     public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
     public struct JointLimits { public float min, max; }
-    public struct JointSpring { public float spring, damper; }
-    public struct JointMotor { public float targetVelocity, force; }
+    public struct JointSpring { }
+    public struct JointMotor { }
 
     public class Joint : Component
     {
@@ -719,7 +718,7 @@ namespace UnityEngine
     }
 
     // ------------------------------------------------------------------ audio
-    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum AudioRolloffMode { Logarithmic }
 
     public class AudioClip : Object
     {

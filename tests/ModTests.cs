@@ -66,6 +66,15 @@ public sealed class ModTests : IDisposable
 
     private static void Press(Page page, string name) => page.Find<FunctionElement>(name).Press();
 
+    /// <summary>Starts, places an outdated NPC and presses Refresh: the page, the old NPC and its replacement.</summary>
+    private static (Page page, GameObject old, GameObject ford) Revive(string[] bones, float x = 0, float y = 0)
+    {
+        var page = Start();
+        var old = Place(bones, x, y);
+        Press(page, "Refresh Broken NPCs");
+        return (page, old, Replacement());
+    }
+
     private static void Run(float seconds)
     {
         for (int i = 0; i < (int)Math.Round(seconds / 0.05f); i++) MelonHost.Step(0.05f);
@@ -159,12 +168,9 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void Revive_ByNames_GroundsTheReplacementFacingThePlayer_OnTheStockBones()
     {
-        var page = Start();
-        var old = Place(NpcBody.StockBones, 2, 0.5f);
-        Press(page, "Refresh Broken NPCs");
+        var (_, old, ford) = Revive(NpcBody.StockBones, 2, 0.5f);
 
         Assert.Contains("Old: 19/20 bones match Ford by name", Log);
-        var ford = Replacement();
         Near(new Vector3(2, 0.05f, 0), ford.transform.position);
         Near(new Vector3(-2, 0, 6).normalized, ford.transform.forward);
         Assert.Same(Bone(ford, "LeftHand"), NewSkin(ford).bones[8]);
@@ -177,11 +183,8 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void Revive_MatchesASkeletonByShape_OrByAStockStyleRigUnderTheModel()
     {
-        var page = Start();
-        Place(NpcBody.OldBones);
-        Press(page, "Refresh Broken NPCs");
+        var (page, _, ford) = Revive(NpcBody.OldBones);
         Assert.Contains("structure match: 19 body bones lined up", Log);
-        var ford = Replacement();
         var hand = NewSkin(ford).bones[8];
         Assert.Equal("NR_hand_l", hand.name);
         Assert.Same(Bone(ford, "LeftHand"), hand.parent);
@@ -230,10 +233,7 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void Jiggle_RebuildsTheBoneOnAnAnchorThatFollows_WithShrunkLimits_AndTouchable()
     {
-        var page = Start();
-        Place(NpcBody.OldBones);
-        Press(page, "Refresh Broken NPCs");
-        var ford = Replacement();
+        var (_, _, ford) = Revive(NpcBody.OldBones);
 
         var joint = Object.FindObjectsOfType<ConfigurableJoint>().Single(j => j.name == "NR_jiggle_ponytail");
         Assert.Equal(16f, joint.highAngularXLimit.limit, 3);
@@ -254,12 +254,9 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void Sounds_AreCopied_MissingOnesSilenced_AndTheLoopingPlayerPlays_OrFordsKeptWhenAsked()
     {
-        var page = Start();
-        var old = Place(NpcBody.OldBones);
-        var oldSfx = old.GetComponent<BehaviourPowerLegs>()!.sfx!;
-        Press(page, "Refresh Broken NPCs");
-        var ford = Replacement();
+        var (page, old, ford) = Revive(NpcBody.OldBones);
 
+        var oldSfx = old.GetComponent<BehaviourPowerLegs>()!.sfx!;
         var sfx = ford.GetComponent<BehaviourPowerLegs>()!.sfx!;
         Assert.Same(oldSfx.attack, sfx.attack);
         Assert.Same(oldSfx.pain, sfx.pain);
@@ -281,10 +278,7 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void Behaviour_NavSubtypeAndHealthSettingsAreCopied_AtFullHealth()
     {
-        var page = Start();
-        Place(NpcBody.OldBones);
-        Press(page, "Refresh Broken NPCs");
-        var legs = Replacement().GetComponent<BehaviourPowerLegs>()!;
+        var legs = Revive(NpcBody.OldBones).ford.GetComponent<BehaviourPowerLegs>()!;
 
         Assert.Contains("Copied 12 behaviour/health settings from the old NPC.", Log);
         Assert.Equal(0.9f, legs.accuracy);
@@ -335,10 +329,7 @@ public sealed class ModTests : IDisposable
     [Fact]
     public void CleanUp_ADespawnedRevivedNpcGetsEverythingBack()
     {
-        var page = Start();
-        Place(NpcBody.StockBones);
-        Press(page, "Refresh Broken NPCs");
-        var ford = Replacement();
+        var (_, _, ford) = Revive(NpcBody.StockBones);
         var legs = ford.GetComponent<BehaviourPowerLegs>()!;
         var jiggle = Object.FindObjectsOfType<ConfigurableJoint>().Single(j => j.name == "NR_jiggle_ponytail").gameObject;
 
