@@ -68,19 +68,20 @@ namespace MelonLoader
             return category;
         }
 
-        /// <summary>The value saved for a category's key, as written in the file, or null.</summary>
-        internal static string? Read(string category, string key)
+        /// <summary>A category's saved values by key, as written in the file.</summary>
+        internal static Dictionary<string, string> Read(string category)
         {
-            if (!File.Exists(FilePath)) return null;
+            var saved = new Dictionary<string, string>();
+            if (!File.Exists(FilePath)) return saved;
             string? section = null;
             foreach (var raw in File.ReadAllLines(FilePath))
             {
                 var line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (section == category && line.IndexOf('=') is var eq && eq > 0 && line.Substring(0, eq).Trim() == key)
-                    return line.Substring(eq + 1).Trim();
+                else if (section == category && line.IndexOf('=') is var eq && eq > 0)
+                    saved[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
-            return null;
+            return saved;
         }
 
         internal static void Save()
@@ -100,8 +101,13 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
+        private readonly Dictionary<string, string> _saved;
 
-        internal MelonPreferences_Category(string identifier) => Identifier = identifier;
+        internal MelonPreferences_Category(string identifier)
+        {
+            Identifier = identifier;
+            _saved = MelonPreferences.Read(identifier);
+        }
 
         public string Identifier { get; }
 
@@ -109,8 +115,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue, string displayName, string? description)
         {
             var entry = new MelonPreferences_Entry<T>(identifier, defaultValue);
-            var saved = MelonPreferences.Read(Identifier, identifier);
-            if (saved != null) entry.Text = saved;
+            if (_saved.TryGetValue(identifier, out var saved)) entry.Text = saved;
             Entries.Add(entry);
             return entry;
         }

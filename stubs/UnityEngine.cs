@@ -262,6 +262,8 @@ namespace UnityEngine
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
 
+        public float this[int index] => index == 0 ? x : index == 1 ? y : z;
+
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -652,16 +654,12 @@ namespace UnityEngine
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
             for (int i = 0; i < 3; i++)
             {
-                float oi = i == 0 ? o.x : i == 1 ? o.y : o.z;
-                float di = i == 0 ? d.x : i == 1 ? d.y : d.z;
-                float li = i == 0 ? lo.x : i == 1 ? lo.y : lo.z;
-                float hi2 = i == 0 ? hi.x : i == 1 ? hi.y : hi.z;
-                if (MathF.Abs(di) < 1e-9f)
+                if (MathF.Abs(d[i]) < 1e-9f)
                 {
-                    if (oi < li || oi > hi2) return -1f;
+                    if (o[i] < lo[i] || o[i] > hi[i]) return -1f;
                     continue;
                 }
-                float t1 = (li - oi) / di, t2 = (hi2 - oi) / di;
+                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 near = MathF.Max(near, MathF.Min(t1, t2));
                 far = MathF.Min(far, MathF.Max(t1, t2));
             }
