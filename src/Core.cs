@@ -142,6 +142,9 @@ public class Core : MelonMod
             var r = _revived[i];
             if (r.Npc == null)
             {
+                // A destroyed NPC takes its children along, but the loose jiggle bones and
+                // anchors are destroyed here.
+                Restore(r);
                 _revivedIds.Remove(r.Id);
                 _revived.RemoveAt(i);
             }
@@ -172,7 +175,8 @@ public class Core : MelonMod
                 GameObject? fresh = null;
                 try { fresh = FindSpawnedReplacement(kv.Value, poolees); }
                 catch (Exception ex) { LoggerInstance.Warning("Replacement search failed: " + ex.Message); }
-                if (fresh != null)
+                // A body already taken by another request this frame is left to that request.
+                if (fresh != null && (found == null || !found.Exists(f => f.Value == fresh)))
                     (found ??= new()).Add(new(kv.Key, fresh));
             }
             if (found != null)
@@ -489,7 +493,14 @@ public class Core : MelonMod
 
     private void OnReplacementSpawned(GameObject? fresh, int brokenId, string how)
     {
-        if (!_pending.TryGetValue(brokenId, out var pending)) return;
+        // A body that already carries a revived model is never given a second one.
+        if (fresh != null && _revivedIds.Contains(fresh.GetInstanceID())) return;
+        if (!_pending.TryGetValue(brokenId, out var pending))
+        {
+            // A body that arrives after its request timed out goes back to the pool.
+            if (fresh != null && fresh.activeInHierarchy) Despawn(fresh);
+            return;
+        }
         _pending.Remove(brokenId);
         LoggerInstance.Msg("Replacement NPC found via " + how + ": " + (fresh != null ? fresh.name : "null"));
 

@@ -323,6 +323,21 @@ public sealed class ModTests : IDisposable
         Run(0.2f);
         Assert.Contains("Replacement NPC found via search: Standby", Log);
         Assert.Contains("NPC refreshed!", Log);
+
+        // Two outdated NPCs side by side: the one working NPC that appears goes to one of them,
+        // and the other waits for a body of its own.
+        var pair = new[] { Place(NpcBody.OldBones, 4), Place(NpcBody.OldBones, 5.5f) };
+        Press(page, "Refresh Broken NPCs");
+        var between = NpcBody.Build("Between", NpcBody.StockBones, false);
+        between.transform.position = new Vector3(4.75f, 0.05f, 0);
+        Run(0.2f);
+        Assert.Single(pair, old => old.activeSelf);
+        var late = NpcBody.Build("Late", NpcBody.StockBones, false);
+        late.transform.position = pair.Single(old => old.activeSelf).transform.position;
+        Run(0.1f);
+        Assert.All(pair, old => Assert.False(old.activeSelf));
+        Assert.All(new[] { between, late }, ford =>
+            Assert.Single(ford.GetComponentsInChildren<Transform>(true), t => t.name == "NPCReviver_Model"));
     }
 
     // ------------------------------------------------------------------ clean-up
