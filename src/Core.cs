@@ -175,8 +175,7 @@ public class Core : MelonMod
                 GameObject? fresh = null;
                 try { fresh = FindSpawnedReplacement(kv.Value, poolees); }
                 catch (Exception ex) { LoggerInstance.Warning("Replacement search failed: " + ex.Message); }
-                // A body already taken by another request this frame is left to that request.
-                if (fresh != null && (found == null || !found.Exists(f => f.Value == fresh)))
+                if (fresh != null)
                     (found ??= new()).Add(new(kv.Key, fresh));
             }
             if (found != null)
@@ -493,12 +492,13 @@ public class Core : MelonMod
 
     private void OnReplacementSpawned(GameObject? fresh, int brokenId, string how)
     {
-        // A body that already carries a revived model is never given a second one.
-        if (fresh != null && _revivedIds.Contains(fresh.GetInstanceID())) return;
+        // A body already given to another request (revived, or sent back to the pool) is not
+        // taken again.
+        if (fresh != null && (_revivedIds.Contains(fresh.GetInstanceID()) || !fresh.activeInHierarchy)) return;
         if (!_pending.TryGetValue(brokenId, out var pending))
         {
             // A body that arrives after its request timed out goes back to the pool.
-            if (fresh != null && fresh.activeInHierarchy) Despawn(fresh);
+            Despawn(fresh);
             return;
         }
         _pending.Remove(brokenId);
