@@ -1739,7 +1739,7 @@ public class Core : MelonMod
                     seg = (old.GetChild(0).position - old.position).magnitude;
                 // The fallback sphere radius is 0.4 of the distance to the first child, within
                 // 0.01 to 0.08. A 0.1 segment gives 0.04.
-                float radius = Mathf.Clamp(seg * MinAgeBeforeFix, 0.01f, 0.08f);
+                float radius = Mathf.Clamp(seg * 0.4f, 0.01f, 0.08f);
                 var s = nt.lossyScale;
                 float largest = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
                 var col = nt.gameObject.AddComponent<SphereCollider>();
