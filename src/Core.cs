@@ -1181,7 +1181,7 @@ public class Core : MelonMod
         public Quaternion Frame = Quaternion.identity;    // standing axes: +Y up, +Z facing
 
         public bool Has(Transform? t) => t != null && Binds.ContainsKey(t.GetInstanceID());
-        public BindPose B(Transform t) => Binds[t.GetInstanceID()];
+        public BindPose Bind(Transform t) => Binds[t.GetInstanceID()];
 
         /// <summary>Collects the bones of the given skins and their rest poses.</summary>
         public static Skeleton Build(Transform root, List<SkinnedMeshRenderer> skins)
@@ -1287,7 +1287,7 @@ public class Core : MelonMod
                     var u2 = unknown[1];
                     // Of the two shallowest unnamed matches, the one with the smaller rest x
                     // becomes left. Only a side still missing is filled.
-                    if (B(u1).Pos.x > B(u2).Pos.x) (u1, u2) = (u2, u1);
+                    if (Bind(u1).Pos.x > Bind(u2).Pos.x) (u1, u2) = (u2, u1);
                     left ??= u1;
                     right ??= u2;
                 }
@@ -1345,17 +1345,17 @@ public class Core : MelonMod
             // two feet and of the two hands.
             Hips = LCA(LFoot!, RFoot!);
             Chest = LCA(LHand!, RHand!);
-            var up = (B(Head!).Pos - (B(LFoot!).Pos + B(RFoot!).Pos) * 0.5f).normalized;
-            var fwd2 = B(RHand!).Pos - B(LHand!).Pos;
+            var up = (Bind(Head!).Pos - (Bind(LFoot!).Pos + Bind(RFoot!).Pos) * 0.5f).normalized;
+            var right = Bind(RHand!).Pos - Bind(LHand!).Pos;
             // Removes the part of the hand-to-hand line that runs along up, so the two axes are
             // perpendicular before the frame is built.
-            fwd2 = (fwd2 - Vector3.Dot(fwd2, up) * up).normalized;
+            right = (right - Vector3.Dot(right, up) * up).normalized;
             // normalized returns zero for a degenerate vector. A zero here means the hands
             // coincide, the head sits on the feet, or the hand line runs parallel to up.
-            if (up.sqrMagnitude < 0.5f || fwd2.sqrMagnitude < 0.5f) return "has a weird rest pose";
+            if (up.sqrMagnitude < 0.5f || right.sqrMagnitude < 0.5f) return "has a weird rest pose";
             // The frame has +Y from the feet to the head and +X from the left hand to the right.
             // Cross(right, up) then gives the facing as +Z.
-            Frame = Quaternion.LookRotation(Vector3.Cross(fwd2, up), up);
+            Frame = Quaternion.LookRotation(Vector3.Cross(right, up), up);
             return null;
         }
 
@@ -1452,8 +1452,8 @@ public class Core : MelonMod
                 if (fp == fcb) { turn[i] = turn[i - 1]; continue; }
                 // Segment direction from child to parent, in each rig's standing frame, so rigs
                 // that face different ways in their bind pose can still be compared.
-                var a = Quaternion.Inverse(o.Frame) * (o.B(p).Pos - o.B(c).Pos);
-                var b = Quaternion.Inverse(f.Frame) * (f.B(fp).Pos - f.B(fcb).Pos);
+                var a = Quaternion.Inverse(o.Frame) * (o.Bind(p).Pos - o.Bind(c).Pos);
+                var b = Quaternion.Inverse(f.Frame) * (f.Bind(fp).Pos - f.Bind(fcb).Pos);
                 // Near-zero segments keep the identity turn, because FromToRotation has no
                 // meaningful answer for them.
                 if (a.sqrMagnitude > 1e-10f && b.sqrMagnitude > 1e-10f) turn[i] = Quaternion.FromToRotation(a, b);
@@ -1471,7 +1471,7 @@ public class Core : MelonMod
                 var fb = fc[pick[i]];
                 // Walk the old bone round by how far its segment has turned, then
                 // back into Ford's space relative to the Ford bone's bind.
-                var q = Quaternion.Inverse(f.B(fb).Rot) * f.Frame * turn[i] * Quaternion.Inverse(o.Frame) * o.B(oc[i]).Rot;
+                var q = Quaternion.Inverse(f.Bind(fb).Rot) * f.Frame * turn[i] * Quaternion.Inverse(o.Frame) * o.Bind(oc[i]).Rot;
                 Map[id] = new MapEntry { Ford = fb, Q = q, Identity = false };
                 mapped++;
             }
@@ -1522,7 +1522,7 @@ public class Core : MelonMod
                 var onMapped = Target(oldBody).GetComponent<Rigidbody>();
                 if (onMapped != null) return onMapped;
             }
-            if (_anchors.TryGetValue(key, out var ex) && ex != null) return ex;
+            if (_anchors.TryGetValue(key, out var existing) && existing != null) return existing;
             var follow = Target(oldBody);
             var go = new GameObject("NR_anchor_" + oldBody.name);
             _rev.Added.Add(go);
@@ -1836,7 +1836,7 @@ public class Core : MelonMod
             if (_targets.TryGetValue(id, out var done)) return done;
             // Jiggle bones are built lazily on first use. BuildJiggle records the result in
             // _targets itself.
-            if (_jiggle.TryGetValue(id, out var jj)) return BuildJiggle(old, jj);
+            if (_jiggle.TryGetValue(id, out var joint)) return BuildJiggle(old, joint);
 
             Transform t;
             if (Map.TryGetValue(id, out var e))
