@@ -1382,7 +1382,7 @@ public class Core : MelonMod
         private readonly Transform _oldRoot;
         private readonly Transform _freshHips;
         private readonly Transform _freshRoot;
-        private Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider>? _fordColliders;
+        private Il2CppArrayBase<Collider>? _fordColliders;
         private readonly Revived _rev;
         public readonly Dictionary<int, MapEntry> Map = new();        // old bone -> remapped Ford bone
         private readonly Dictionary<int, Transform> _targets = new();
@@ -1934,7 +1934,7 @@ public class Core : MelonMod
         /// A mesh of the broken NPC that is not skinned to bones, recreated
         /// under the new-rig target of its parent.
         /// </summary>
-        public void AttachRigidCopy(Transform src, Mesh mesh, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Material> mats, bool asSkinned, SkinnedMeshRenderer? blendSource)
+        public void AttachRigidCopy(Transform src, Mesh mesh, Il2CppReferenceArray<Material> mats, bool asSkinned, SkinnedMeshRenderer? blendSource)
         {
             var srcParent = src.parent;
             // Only meshes hanging under a mapped bone are recreated. Others are dropped.
